@@ -15,6 +15,7 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Web.Http;
 using System.Web.Http.Results;
+using File = DisturbanceLibraryWebPortal.Model.File;
 
 namespace DisturbanceLibraryWebPortal.Controllers
 {
@@ -411,7 +412,7 @@ namespace DisturbanceLibraryWebPortal.Controllers
             CategorizedSettingsElementCollection settings = ConfigurationFile.Current.Settings["systemSettings"];
             settings.Add("LicenseFile", @"./License.txt", "License File Included with Data.");
 
-            string path = settings["LicenseFile"].ValueAs<string>(@".License.txt");
+            string path = settings["LicenseFile"].ValueAs<string>(@"./License.txt");
             return System.IO.File.ReadAllBytes(path);
         }
 
