@@ -1,0 +1,1 @@
+<%@ Application Inherits="DisturbanceLibraryWebPortal.Global" Language="C#" %>
