@@ -155,6 +155,7 @@ namespace DisturbanceLibraryWebPortal.Tests
                 (string)processFilter.Invoke(new FileController(), new object[] { new FileController.FilterRow { Name = name, Equality = equality, Value = value, Type = type } });
 
             Assert.Equal("[a]]b''c] LIKE ''%O''''Neil%''", Filter("a]b'c", " like ", "O'Neil", null));
+            Assert.Equal("[Name] = ''a.csv''", Filter("Name", "=", "a.csv", null));
             Assert.Equal("[Voltage] = 1.5", Filter("Voltage", "; DROP", "1.5", "Numeric"));
             Assert.Equal("[Voltage] >= NULL", Filter("Voltage", ">=", "1,5", "Numeric"));
         }

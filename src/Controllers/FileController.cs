@@ -366,8 +366,9 @@ namespace DisturbanceLibraryWebPortal.Controllers
             // reads those as one literal quote. For example, O'Neil is written as O''''Neil.
             string text = (filter.Value ?? "").Replace("'", "''''");
             // The doubled quotes end up as single quotes in the inner statement. The text is
-            // always wrapped in % wildcards, whatever the operator.
-            return $"[{name}] {equality} ''%{text}%''";
+            // wrapped in % wildcards for LIKE and NOT LIKE, and compared as it is otherwise.
+            string pattern = equality.EndsWith("LIKE") ? $"%{text}%" : text;
+            return $"[{name}] {equality} ''{pattern}''";
         }
 
         [HttpPost]
