@@ -169,9 +169,7 @@ namespace DisturbanceLibraryWebPortal.Controllers
                 };
                 response.Content.Headers.ContentType = new MediaTypeHeaderValue("text/csv");
 
-                ResponseMessageResult responseMessageResult = ResponseMessage(response);
-
-                return responseMessageResult;
+                return ResponseMessage(response);
             }
             catch (Exception ex)
             {
@@ -256,9 +254,7 @@ namespace DisturbanceLibraryWebPortal.Controllers
             };
             response.Content.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
 
-            ResponseMessageResult responseMessageResult = ResponseMessage(response);
-
-            return responseMessageResult;
+            return ResponseMessage(response);
         }
 
         [HttpPost]

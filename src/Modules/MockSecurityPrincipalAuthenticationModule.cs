@@ -21,7 +21,7 @@ namespace DisturbanceLibraryWebPortal.Modules
 
             Thread.CurrentPrincipal = securityPrincipal;
 
-            if ((object)HttpContext.Current != null)
+            if (HttpContext.Current != null)
                 HttpContext.Current.User = securityPrincipal;
         }
 

@@ -53,7 +53,7 @@ namespace DisturbanceLibraryWebPortal.Modules
                 // Add user roles
                 string roles = context.Request.ServerVariables["HTTP_ROLES"];
 
-                if ((object)roles != null)
+                if (roles != null)
                 {
                     // Add claim for roles
                     claimsIdentity = new ClaimsIdentity("Federation");
