@@ -13,6 +13,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Security.Claims;
 using System.Web.Http;
 using System.Web.Http.Results;
 using File = DisturbanceLibraryWebPortal.Model.File;
@@ -385,12 +386,12 @@ namespace DisturbanceLibraryWebPortal.Controllers
             using (AdoDataConnection conn = new AdoDataConnection("systemSettings"))
             {
                 // This cast throws if User is not a ClaimsPrincipal.
-                var claimsIdentity = (System.Security.Claims.ClaimsPrincipal)User;
+                var claimsPrincipal = (ClaimsPrincipal)User;
                 var log = new DownloadLog()
                 {
-                    User = claimsIdentity.FindFirst(claim => claim.Type == "http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier")?.Value ?? "",
-                    Name = claimsIdentity.FindFirst(claim => claim.Type == "http://schemas.xmlsoap.org/ws/2005/05/identity/claims/givenname")?.Value ?? "",
-                    Email = claimsIdentity.FindFirst(claim => claim.Type == "http://schemas.xmlsoap.org/ws/2005/05/identity/claims/emailaddress")?.Value ?? "",
+                    User = claimsPrincipal.FindFirst(claim => claim.Type == ClaimTypes.NameIdentifier)?.Value ?? "",
+                    Name = claimsPrincipal.FindFirst(claim => claim.Type == ClaimTypes.GivenName)?.Value ?? "",
+                    Email = claimsPrincipal.FindFirst(claim => claim.Type == ClaimTypes.Email)?.Value ?? "",
                     Files = files,
                     Timestamp = DateTime.Now,
                 };
