@@ -60,7 +60,7 @@ namespace DisturbanceLibraryWebPortal.Controllers
         /// <summary>
         /// Gets the total number of Records in the File table.
         /// </summary>
-        /// <returns>A JSON objec with the total number of records.</returns>
+        /// <returns>A JSON object with the total number of records.</returns>
         [HttpGet]
         [Route("Count/All")]
         public IHttpActionResult GetAllFilesCount()
@@ -90,7 +90,7 @@ namespace DisturbanceLibraryWebPortal.Controllers
         }
 
         /// <summary>
-        /// Gets the coontents of the File with the provided id.
+        /// Gets the contents of the File with the provided id.
         /// </summary>
         /// <param name="fileID">ID of the File to be returned.</param>
         /// <returns>A JSON object with the contents of the file.</returns>
@@ -259,12 +259,11 @@ namespace DisturbanceLibraryWebPortal.Controllers
         }
 
         [HttpPost]
-        [Route("Filtered/{pageSize:int}/{rowNumber:int}")]
-        public IHttpActionResult FilteredSelection([FromBody] FilterRow[] filters, int pageSize, int rowNumber)
+        [Route("Filtered/{pageSize:int}/{pageIndex:int}")]
+        public IHttpActionResult FilteredSelection([FromBody] FilterRow[] filters, int pageSize, int pageIndex)
         {
-            // rowNumber is a page index, not a row index. With pageSize 20 and rowNumber 3, rows
-            // 60 to 79 are returned.
-            List<File> filteredFiles = GetFilteredTable(filters, pageSize, rowNumber);
+            // With pageSize 20 and pageIndex 3, rows 60 to 79 are returned.
+            List<File> filteredFiles = GetFilteredTable(filters, pageSize, pageIndex);
             return Ok(filteredFiles);
         }
 
@@ -282,7 +281,7 @@ namespace DisturbanceLibraryWebPortal.Controllers
         /// A pageSize of 0 or less disables OFFSET/FETCH and returns every matching row. The count
         /// and filtered-download endpoints rely on this.
         /// </summary>
-        private List<File> GetFilteredTable(FilterRow[] filters, int pageSize = 0, int rowNumber = 0)
+        private List<File> GetFilteredTable(FilterRow[] filters, int pageSize = 0, int pageIndex = 0)
         {
             using (AdoDataConnection connection = new AdoDataConnection("systemSettings"))
             {
@@ -322,7 +321,7 @@ namespace DisturbanceLibraryWebPortal.Controllers
                     "
                     + (pageSize > 0 ? 
                     $@"
-                    OFFSET {rowNumber * pageSize} ROWS
+                    OFFSET {pageIndex * pageSize} ROWS
                     FETCH NEXT {pageSize} ROWS ONLY
                     "
                     : "")
